@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -74,7 +75,7 @@ namespace SimHubSPID
             deviceManager = null;
         }
 
-        public System.Windows.Controls.Control GetWPFSettingsControl(PluginManager pluginManager)
+        public Control GetWPFSettingsControl(PluginManager pluginManager)
         {
             return new SpidSettingsControl(this);
         }
@@ -200,7 +201,7 @@ namespace SimHubSPID
             deviceSettings.ConnectedUnits = deviceManager?.FindAll(deviceSettings.SerialNumber).Length ?? 0;
         }
 
-        private void OnDeviceSettingsChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
+        private void OnDeviceSettingsChanged(object sender, PropertyChangedEventArgs e)
         {
             var ds = (SpidDeviceSettings)sender;
             var manager = deviceManager;
@@ -227,7 +228,7 @@ namespace SimHubSPID
 
         private static void RunOnUi(Action action)
         {
-            Dispatcher dispatcher = System.Windows.Application.Current?.Dispatcher;
+            Dispatcher dispatcher = Application.Current?.Dispatcher;
             // With no WPF application, or when already on the UI thread, the action runs inline.
             if (dispatcher == null || dispatcher.CheckAccess())
             {

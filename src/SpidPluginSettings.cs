@@ -23,8 +23,7 @@ namespace SimHubSPID
         private bool enabled = true;
         private int brightness = 6;
         private SpidDisplayData displayData;
-        private SimHub.Plugins.OutputPlugins.Dash.GLCDTemplating.ExpressionValue formula =
-            new SimHub.Plugins.OutputPlugins.Dash.GLCDTemplating.ExpressionValue();
+        private ExpressionValue formula = new ExpressionValue();
         private bool showLeadingZeros;
         private SpidBlinkMode blinkMode;
         private SpidBlinkCriteria blinkCriteria;
@@ -57,7 +56,7 @@ namespace SimHubSPID
             set { if (Set(ref name, value)) OnPropertyChanged(nameof(DisplayName)); }
         }
         public bool Enabled { get => enabled; set => Set(ref enabled, value); }
-        public int Brightness { get => brightness; set => Set(ref brightness, value < 0 ? 0 : value > 15 ? 15 : value); }
+        public int Brightness { get => brightness; set => Set(ref brightness, value < 0 ? 0 : value > SpidProtocol.MaxBrightness ? SpidProtocol.MaxBrightness : value); }
         [JsonProperty("Show")]
         [JsonConverter(typeof(StringEnumConverter))]
         public SpidDisplayData DisplayData
@@ -88,7 +87,7 @@ namespace SimHubSPID
                     legacyFuelUnit.GetValueOrDefault(), legacyRpmScale.GetValueOrDefault(2));
             }
             legacyDisplayData = legacySpeedUnit = legacyTemperatureUnit = legacyFuelUnit = legacyRpmScale = null;
-            if (formula == null) formula = new SimHub.Plugins.OutputPlugins.Dash.GLCDTemplating.ExpressionValue();
+            if (formula == null) formula = new ExpressionValue();
         }
 
         private static SpidDisplayData FromLegacy(int data, int speedUnit, int temperatureUnit, int fuelUnit, int rpmScale)

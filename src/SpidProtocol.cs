@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
 using HidSharp;
 using SimHub.Logging;
 
@@ -32,9 +36,9 @@ namespace SimHubSPID
     {
         private readonly HidDevice hidDevice;
         private readonly object sync = new object();
-        private readonly System.Threading.AutoResetEvent signal = new System.Threading.AutoResetEvent(false);
+        private readonly AutoResetEvent signal = new AutoResetEvent(false);
         private HidStream stream;
-        private System.Threading.Thread worker;
+        private Thread worker;
         private volatile bool running;
         private byte[] pendingFrame;
         private byte[] lastSentFrame;
@@ -63,7 +67,7 @@ namespace SimHubSPID
             reportLength = Math.Max(hidDevice.GetMaxOutputReportLength(), 7);
             FirmwareVersion = QueryFirmwareVersion();
             running = true;
-            worker = new System.Threading.Thread(WriterLoop) { IsBackground = true, Name = "SPI-D writer " + SerialNumber };
+            worker = new Thread(WriterLoop) { IsBackground = true, Name = "SPI-D writer " + SerialNumber };
             worker.Start();
             return true;
         }
@@ -101,7 +105,7 @@ namespace SimHubSPID
                 catch (TimeoutException)
                 {
                 }
-                catch (System.IO.IOException exception)
+                catch (IOException exception)
                 {
                     Current.Warn("SPI-D " + SerialNumber + ": firmware query failed: " + exception.Message);
                     return -1;
@@ -135,7 +139,7 @@ namespace SimHubSPID
                         lastSentFrame = frame;
                     }
                 }
-                catch (Exception exception) when (exception is System.IO.IOException || exception is TimeoutException || exception is ObjectDisposedException)
+                catch (Exception exception) when (exception is IOException || exception is TimeoutException || exception is ObjectDisposedException)
                 {
                     if (!running) break;
                     Current.Warn("SPI-D " + SerialNumber + ": write failed: " + exception.Message);
@@ -201,9 +205,9 @@ namespace SimHubSPID
     {
         private readonly object sync = new object();
         private readonly object rescanLock = new object();
-        private readonly System.Collections.Generic.Dictionary<string, SpidDevice> devices =
-            new System.Collections.Generic.Dictionary<string, SpidDevice>(StringComparer.OrdinalIgnoreCase);
-        private readonly System.Threading.Timer rescanTimer;
+        private readonly Dictionary<string, SpidDevice> devices =
+            new Dictionary<string, SpidDevice>(StringComparer.OrdinalIgnoreCase);
+        private readonly Timer rescanTimer;
         private volatile bool disposed;
 
         public event Action<SpidDevice> DeviceConnected;
@@ -211,7 +215,7 @@ namespace SimHubSPID
 
         public SpidDeviceManager()
         {
-            rescanTimer = new System.Threading.Timer(_ => Rescan(), null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+            rescanTimer = new Timer(_ => Rescan(), null, Timeout.Infinite, Timeout.Infinite);
         }
 
         public void Start()
@@ -220,11 +224,11 @@ namespace SimHubSPID
             ScheduleRescan(0);
         }
 
-        public SpidDevice[] Devices { get { lock (sync) return System.Linq.Enumerable.ToArray(devices.Values); } }
+        public SpidDevice[] Devices { get { lock (sync) return devices.Values.ToArray(); } }
 
         public SpidDevice[] FindAll(string serialNumber)
         {
-            lock (sync) return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(devices.Values, d => string.Equals(d.SerialNumber, serialNumber, StringComparison.OrdinalIgnoreCase)));
+            lock (sync) return devices.Values.Where(d => string.Equals(d.SerialNumber, serialNumber, StringComparison.OrdinalIgnoreCase)).ToArray();
         }
 
         private void OnDeviceListChanged(object sender, DeviceListChangedEventArgs e)
@@ -235,7 +239,7 @@ namespace SimHubSPID
         private void ScheduleRescan(int delayMs)
         {
             if (disposed) return;
-            try { rescanTimer.Change(delayMs, System.Threading.Timeout.Infinite); }
+            try { rescanTimer.Change(delayMs, Timeout.Infinite); }
             catch (ObjectDisposedException) { }
         }
 
@@ -247,17 +251,17 @@ namespace SimHubSPID
         private void RescanCore()
         {
             if (disposed) return;
-            System.Collections.Generic.List<HidDevice> present;
-            try { present = System.Linq.Enumerable.ToList(DeviceList.Local.GetHidDevices(SpidProtocol.VendorId, SpidProtocol.ProductId)); }
+            List<HidDevice> present;
+            try { present = DeviceList.Local.GetHidDevices(SpidProtocol.VendorId, SpidProtocol.ProductId).ToList(); }
             catch (Exception exception) { Current.Error("SPI-D: device enumeration failed", exception); return; }
-            var presentPaths = new System.Collections.Generic.HashSet<string>(System.Linq.Enumerable.Select(present, d => d.DevicePath), StringComparer.OrdinalIgnoreCase);
-            System.Collections.Generic.List<SpidDevice> missing;
-            System.Collections.Generic.List<HidDevice> added;
+            var presentPaths = new HashSet<string>(present.Select(d => d.DevicePath), StringComparer.OrdinalIgnoreCase);
+            List<SpidDevice> missing;
+            List<HidDevice> added;
             lock (sync)
             {
-                missing = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(devices.Values, d => !presentPaths.Contains(d.DevicePath)));
+                missing = devices.Values.Where(d => !presentPaths.Contains(d.DevicePath)).ToList();
                 foreach (var device in missing) devices.Remove(device.DevicePath);
-                added = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(present, d => !devices.ContainsKey(d.DevicePath)));
+                added = present.Where(d => !devices.ContainsKey(d.DevicePath)).ToList();
             }
             foreach (var device in missing)
             {
@@ -291,7 +295,7 @@ namespace SimHubSPID
             lock (sync) removed = devices.Remove(device.DevicePath);
             if (removed)
             {
-                System.Threading.ThreadPool.QueueUserWorkItem(_ => device.Dispose());
+                ThreadPool.QueueUserWorkItem(_ => device.Dispose());
                 DeviceDisconnected?.Invoke(device);
             }
             ScheduleRescan(1000);
@@ -303,7 +307,7 @@ namespace SimHubSPID
             DeviceList.Local.Changed -= OnDeviceListChanged;
             rescanTimer.Dispose();
             SpidDevice[] snapshot;
-            lock (sync) { snapshot = System.Linq.Enumerable.ToArray(devices.Values); devices.Clear(); }
+            lock (sync) { snapshot = devices.Values.ToArray(); devices.Clear(); }
             foreach (var device in snapshot) device.Dispose();
         }
     }
